@@ -15,9 +15,9 @@ public sealed record ContentSyncPlan(IReadOnlyList<ManagedFileChange> Changes, l
     /// </summary>
     public bool HasWork => Changes.Count > 0;
     /// <summary>
-    /// Only the three download actions count here; other actions such as keep or quarantine can
+    /// Only the three actions that fetch the file count here; removing an orphan can
     /// still make HasWork true while this sequence is empty.
     /// </summary>
     public IEnumerable<ManagedFileChange> Downloads =>
-        Changes.Where(c => c.Action is ManagedFileAction.MissingDownload or ManagedFileAction.HashMismatchRedownload or ManagedFileAction.RedownloadEvenIfPresent);
+        Changes.Where(c => c.Action is ManagedFileAction.Download or ManagedFileAction.Replace or ManagedFileAction.Quarantine);
 }

@@ -1,0 +1,42 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace ObraBex.Tests;
+
+/// <summary>Signing with the stand-in publisher key, and temporary directories.</summary>
+internal static class Fixtures
+{
+    private static readonly Lazy<string> RepositoryRoot = new(() =>
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "stubs", "publisher-key.pem")))
+        {
+            directory = directory.Parent;
+        }
+
+        return directory?.FullName ?? throw new InvalidOperationException("stubs/publisher-key.pem not found");
+    });
+
+    public static string PublisherKeyPath => Path.Combine(RepositoryRoot.Value, "stubs", "publisher-key.pem");
+
+    /// <summary>Wraps a JSON document in a signed envelope.</summary>
+    public static string Sign(string payloadJson, ECDsa? key = null)
+    {
+        using var publisher = ECDsa.Create();
+        publisher.ImportFromPem(File.ReadAllText(PublisherKeyPath));
+        var data = Encoding.UTF8.GetBytes(payloadJson);
+        var signature = (key ?? publisher).SignData(data, HashAlgorithmName.SHA256);
+        return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(data), signature = Convert.ToBase64String(signature) });
+    }
+
+    public static string Sign(object document, ECDsa? key = null) => Sign(JsonSerializer.Serialize(document), key);
+
+    /// <summary>A fresh directory under the system's temporary folder.</summary>
+    public static string TempDirectory()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "obrabex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+}
