@@ -40,3 +40,26 @@ internal static class Fixtures
         return path;
     }
 }
+
+/// <summary>An HTTP handler that answers with the test's function and records each request.</summary>
+internal sealed class FakeHttp(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler, IHttpClientFactory
+{
+    public List<HttpRequestMessage> Requests { get; } = [];
+
+    public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        lock (Requests)
+        {
+            Requests.Add(request);
+        }
+
+        return Task.FromResult(answer(request));
+    }
+
+    public static HttpResponseMessage Json(string json, System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) =>
+        new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    public static HttpResponseMessage Status(System.Net.HttpStatusCode status) => new(status) { Content = new ByteArrayContent([]) };
+}

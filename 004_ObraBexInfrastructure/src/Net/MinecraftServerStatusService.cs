@@ -79,10 +79,10 @@ public sealed class MinecraftServerStatusService : IServerStatusService
                     IsOnline: true,
                     PlayersOnline: reply.PlayersOnline,
                     PlayerLimit: reply.PlayerLimit,
-                    Latency: latency,
-                    Version: reply.VersionName,
+                    Ping: latency,
+                    VersionName: reply.VersionName,
                     Motd: reply.Motd,
-                    CheckedAt: DateTimeOffset.UtcNow);
+                    CheckedUtc: DateTimeOffset.UtcNow);
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
