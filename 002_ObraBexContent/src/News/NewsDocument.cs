@@ -89,3 +89,27 @@ internal sealed record NewsItemDocument(
     [JsonPropertyName("linkUrl")]
     public string? LinkUrl { get; init; } = LinkUrl;
 }
+
+/// <summary>One build's changelog in the feed.</summary>
+internal sealed record PatchNoteDocument(
+    string? Category,
+    string? Version,
+    DateTimeOffset? ReleasedUtc,
+    IReadOnlyList<string?>? Changes)
+{
+    /// <summary>One of the <see cref="Core.Models.PatchNoteCategory"/> names, in any case.</summary>
+    [JsonPropertyName("category")]
+    public string? Category { get; init; } = Category;
+
+    /// <summary>The version the notes describe.</summary>
+    [JsonPropertyName("version")]
+    public string? Version { get; init; } = Version;
+
+    /// <summary>Nullable, so a note without a date can be told apart and dropped.</summary>
+    [JsonPropertyName("releasedUtc")]
+    public DateTimeOffset? ReleasedUtc { get; init; } = ReleasedUtc;
+
+    /// <summary>One entry per change, in display order.</summary>
+    [JsonPropertyName("changes")]
+    public IReadOnlyList<string?>? Changes { get; init; } = Changes;
+}
