@@ -143,9 +143,9 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
             AssetIndexId: assetIndexId,
             LoggingArgument: metadata.Logging?.Client?.Argument,
             LoggingConfigPath: loggingConfigPath,
-            JavaComponent: metadata.JavaVersion?.Component ?? "jre-legacy",
+            RequiredJavaComponent: metadata.JavaVersion?.Component ?? "jre-legacy",
             // No declared major: assume Java 8.
-            JavaMajorVersion: metadata.JavaVersion?.MajorVersion ?? 8);
+            RequiredJavaMajorVersion: metadata.JavaVersion?.MajorVersion ?? 8);
     }
 
     /// <inheritdoc />

@@ -9,7 +9,6 @@ using ObraBex.Core.IO;
 using ObraBex.Core.Models;
 using ObraBex.Core.Security;
 using ObraBex.Core.Services;
-using ObraBex.Minecraft.Download;
 using ObraBex.Minecraft.Meta;
 
 namespace ObraBex.Minecraft.Java;

@@ -120,7 +120,7 @@ public sealed class PlayPipeline : IPlayPipeline, IDisposable
 
         return new PlayResult(
             Process:            process,
-            MinecraftVersion:   prepared.Installation.VersionId,
+            VersionLaunched:    prepared.Installation.VersionId,
             ContentChanges:     prepared.ContentPlan.Changes.Count);
     }
 

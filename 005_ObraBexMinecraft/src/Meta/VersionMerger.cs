@@ -18,14 +18,14 @@ public static class VersionMerger
         ArgumentNullException.ThrowIfNull(parent);
         ArgumentNullException.ThrowIfNull(child);
 
-        // The result never inherits further, so InheritsFrom is cleared; Id always comes from the
-        // child, even when it is null.
+        // The result inherits from whatever the parent inherits from, so a resolver walks one
+        // ancestor per merge; Id always comes from the child, even when it is null.
         var merged = new VersionMetadata
         {
             Id = child.Id,
             Type = child.Type ?? parent.Type,
             MainClass = child.MainClass ?? parent.MainClass,
-            InheritsFrom = null,
+            InheritsFrom = parent.InheritsFrom,
             Assets = child.Assets ?? parent.Assets,
             AssetIndex = child.AssetIndex ?? parent.AssetIndex,
             Downloads = child.Downloads ?? parent.Downloads,
