@@ -45,7 +45,9 @@ public sealed class LauncherCommands
         try
         {
             await StartAsync(args, cancellationToken).ConfigureAwait(false);
-            return args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal) && !IsPostUpdateValue(args, a)) switch
+            // A start with only the post-update arguments is a plain start: the report.
+            var command = args.Count > 0 && !args[0].StartsWith("--", StringComparison.Ordinal) ? args[0] : null;
+            return command switch
             {
                 null => await ReportAsync(cancellationToken).ConfigureAwait(false),
                 "signin" when args.Count == 2 => await SignInCommandAsync(args[1], cancellationToken).ConfigureAwait(false),
@@ -67,12 +69,6 @@ public sealed class LauncherCommands
     {
         _out.WriteLine("Error: " + message);
         return 1;
-    }
-
-    private static bool IsPostUpdateValue(IReadOnlyList<string> args, string value)
-    {
-        var index = args.ToList().IndexOf(value);
-        return index > 0 && args[index - 1] is SelfUpdater.HealthArgument or SelfUpdater.OldProcessArgument or SelfUpdater.PreviousVersionArgument;
     }
 
     private async Task StartAsync(IReadOnlyList<string> args, CancellationToken cancellationToken)
