@@ -141,7 +141,6 @@ public class AssetDownloaderTests
 
         var again = await Downloader(http).DownloadAsync([Request()], "Test");
         Assert.True(again[0].Succeeded);
-        Assert.False(again[0].Downloaded);
         Assert.Single(http.Requests);
     }
 
@@ -158,7 +157,7 @@ public class AssetDownloaderTests
 
         var results = await Downloader(http).DownloadAsync([request], "Test", new SyncProgress<DownloadProgress>(progress.Add));
 
-        Assert.True(results[0].Downloaded);
+        Assert.Single(http.Requests);
         Assert.Equal(Content, await File.ReadAllBytesAsync(request.DestinationFullPath));
         Assert.Contains(progress, p => p.IsVerification);
         Assert.Contains(progress, p => !p.IsVerification);

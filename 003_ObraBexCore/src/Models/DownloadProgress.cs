@@ -17,8 +17,4 @@ public sealed record DownloadProgress(
     int FilesCompleted,
     int FilesTotal,
     double BytesPerSecond,
-    bool IsVerification = false)
-{
-    /// <summary>0 to 100, or 0 while the total is unknown.</summary>
-    public double Percent => TotalBytes > 0 ? Math.Min(100, CompletedBytes * 100.0 / TotalBytes) : 0;
-}
+    bool IsVerification = false);

@@ -24,8 +24,7 @@ public sealed record DownloadRequest(
 /// <param name="Request">The request this answers.</param>
 /// <param name="Succeeded">True when the file is in place and verified.</param>
 /// <param name="Error">Why it is not, written for a person; null on success.</param>
-/// <param name="Downloaded">True when bytes were fetched, false when the file present was kept.</param>
-public sealed record DownloadResult(DownloadRequest Request, bool Succeeded, string? Error, bool Downloaded = false);
+public sealed record DownloadResult(DownloadRequest Request, bool Succeeded, string? Error);
 
 /// <summary>Helpers over a batch of results.</summary>
 public static class DownloadResults

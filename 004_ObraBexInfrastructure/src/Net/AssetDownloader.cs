@@ -217,7 +217,7 @@ public sealed class AssetDownloader : IDownloadManager
                 Directory.CreateDirectory(Path.GetDirectoryName(request.DestinationFullPath)!);
                 File.Move(part, request.DestinationFullPath, overwrite: true);
                 batch.Succeeded();
-                return new DownloadResult(request, true, null, Downloaded: true);
+                return new DownloadResult(request, true, null);
             }
             catch (OperationCanceledException) when (batch.Token.IsCancellationRequested)
             {
