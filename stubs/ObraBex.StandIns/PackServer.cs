@@ -10,9 +10,6 @@ public sealed class PackServer(Signer signer, string updateVersion)
 {
     public const string Host = "pack.obrabex.example";
 
-    /// <summary>The launcher release the update feed offers.</summary>
-    public string UpdateVersion => updateVersion;
-
     public void Register(Site site)
     {
         var generated = DateTimeOffset.UtcNow;

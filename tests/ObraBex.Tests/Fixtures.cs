@@ -20,14 +20,17 @@ internal static class Fixtures
 
     public static string PublisherKeyPath => Path.Combine(RepositoryRoot.Value, "stubs", "publisher-key.pem");
 
-    /// <summary>Wraps a JSON document in a signed envelope.</summary>
+    /// <summary>Wraps a JSON document in an envelope signed by the stand-in publisher, or by <paramref name="key"/>.</summary>
     public static string Sign(string payloadJson, ECDsa? key = null)
     {
-        using var publisher = ECDsa.Create();
-        publisher.ImportFromPem(File.ReadAllText(PublisherKeyPath));
+        if (key is null)
+        {
+            using var publisher = new StandIns.Signer(PublisherKeyPath);
+            return publisher.Sign(payloadJson);
+        }
+
         var data = Encoding.UTF8.GetBytes(payloadJson);
-        var signature = (key ?? publisher).SignData(data, HashAlgorithmName.SHA256);
-        return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(data), signature = Convert.ToBase64String(signature) });
+        return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(data), signature = Convert.ToBase64String(key.SignData(data, HashAlgorithmName.SHA256)) });
     }
 
     public static string Sign(object document, ECDsa? key = null) => Sign(JsonSerializer.Serialize(document), key);

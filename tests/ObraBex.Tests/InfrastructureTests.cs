@@ -246,30 +246,16 @@ public class MinecraftServerStatusServiceTests
     [Fact]
     public async Task AnswersOnlineWithPlayersVersionAndMotd()
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var server = Task.Run(async () =>
-        {
-            using var client = await listener.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            await ReadPacketAsync(stream); // handshake
-            await ReadPacketAsync(stream); // status request
-            var json = """{"version":{"name":"1.21.1","protocol":767},"players":{"max":20,"online":3},"description":{"text":"Obra","extra":[{"text":"Bex"}]}}""";
-            var text = Encoding.UTF8.GetBytes(json);
-            await WritePacketAsync(stream, [0x00, .. VarInt(text.Length), .. text]);
-            var ping = await ReadPacketAsync(stream);
-            await WritePacketAsync(stream, ping);
-        });
+        using var server = new StandIns.MinecraftServer(playersOnline: 3);
+        server.Start(0);
 
         var status = await new MinecraftServerStatusService(NullLogger<MinecraftServerStatusService>.Instance)
-            .QueryAsync(new ServerDefinition("Test", "127.0.0.1", port));
-        await server;
+            .QueryAsync(new ServerDefinition("Test", "127.0.0.1", server.Port));
 
         Assert.True(status.IsOnline);
-        Assert.Equal((3, 20), (status.PlayersOnline, status.PlayerLimit));
+        Assert.Equal((3, 50), (status.PlayersOnline, status.PlayerLimit));
         Assert.Equal("1.21.1", status.VersionName);
-        Assert.Equal("ObraBex", status.Motd);
+        Assert.Equal("ObraBex stand-in server", status.Motd);
         Assert.NotNull(status.Ping);
     }
 
@@ -287,35 +273,4 @@ public class MinecraftServerStatusServiceTests
         Assert.False(status.IsOnline);
         Assert.Equal("--", status.PlayerSummary);
     }
-
-    private static byte[] VarInt(int value)
-    {
-        var bytes = new List<byte>();
-        do
-        {
-            var b = (byte)(value & 0x7F);
-            value >>>= 7;
-            bytes.Add(value != 0 ? (byte)(b | 0x80) : b);
-        }
-        while (value != 0);
-        return [.. bytes];
-    }
-
-    private static async Task<byte[]> ReadPacketAsync(Stream stream)
-    {
-        int length = 0, shift = 0, b;
-        do
-        {
-            b = stream.ReadByte();
-            length |= (b & 0x7F) << shift;
-            shift += 7;
-        }
-        while ((b & 0x80) != 0);
-        var body = new byte[length];
-        await stream.ReadExactlyAsync(body);
-        return body;
-    }
-
-    private static Task WritePacketAsync(Stream stream, byte[] body) =>
-        stream.WriteAsync((byte[])[.. VarInt(body.Length), .. body]).AsTask();
 }

@@ -376,10 +376,8 @@ public sealed class AssetDownloader : IDownloadManager
             return delta;
         }
 
-        return header?.Date is { } date ? TimeSpanOrZero(date - DateTimeOffset.UtcNow) : null;
+        return header?.Date is { } date ? TimeSpan.FromTicks(Math.Max(0, (date - DateTimeOffset.UtcNow).Ticks)) : null;
     }
-
-    private static TimeSpan TimeSpanOrZero(TimeSpan value) => value < TimeSpan.Zero ? TimeSpan.Zero : value;
 
     /// <summary>Checks the partial file's size and hash; a mismatch discards it.</summary>
     private async Task VerifyPartAsync(DownloadRequest request, string part, int attempt, CancellationToken cancellationToken)
