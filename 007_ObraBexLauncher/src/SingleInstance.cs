@@ -5,41 +5,35 @@ using ObraBex.Updater;
 namespace ObraBex.Launcher;
 
 /// <summary>
-/// The named mutex that makes one launcher run at a time on Windows. The updater releases it
-/// for the new version to start, and takes it back if that version is rolled back.
+/// The named lock that makes one launcher run at a time on Windows. The updater releases it
+/// for the new version to start, and takes it back if that version is rolled back. It is a
+/// semaphore, not a mutex: after an await the release runs on another thread than the take,
+/// and a semaphore, unlike a mutex, may be given back from any thread.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal static class SingleInstance
 {
     private const string Name = "Local\\ObraBex.SingleInstance";
 
-    private static Mutex? _held;
+    private static Semaphore? _held;
 
-    /// <summary>Takes the mutex; false when another launcher holds it.</summary>
+    /// <summary>Takes the lock; false when another launcher holds it.</summary>
     public static bool TryAcquire()
     {
-        var mutex = new Mutex(false, Name);
-        try
+        var semaphore = new Semaphore(1, 1, Name);
+        if (semaphore.WaitOne(0))
         {
-            if (mutex.WaitOne(0))
-            {
-                _held = mutex;
-                return true;
-            }
-        }
-        catch (AbandonedMutexException)
-        {
-            _held = mutex;
+            _held = semaphore;
             return true;
         }
 
-        mutex.Dispose();
+        semaphore.Dispose();
         return false;
     }
 
     public static void Release()
     {
-        _held?.ReleaseMutex();
+        _held?.Release();
         _held?.Dispose();
         _held = null;
     }
