@@ -26,6 +26,7 @@ public sealed class ManifestService : IManifestService
     private readonly IUrlAllowList _allowList;
     private readonly IDownloadManager _downloads;
     private readonly LauncherPaths _paths;
+    private readonly ILauncherUpdateService _updates;
     private readonly ILogger<ManifestService> _logger;
 
     public ManifestService(
@@ -33,18 +34,21 @@ public sealed class ManifestService : IManifestService
         IUrlAllowList allowList,
         IDownloadManager downloads,
         LauncherPaths paths,
+        ILauncherUpdateService updates,
         ILogger<ManifestService> logger)
     {
         ArgumentNullException.ThrowIfNull(httpClientFactory);
         ArgumentNullException.ThrowIfNull(allowList);
         ArgumentNullException.ThrowIfNull(downloads);
         ArgumentNullException.ThrowIfNull(paths);
+        ArgumentNullException.ThrowIfNull(updates);
         ArgumentNullException.ThrowIfNull(logger);
 
         _httpClientFactory = httpClientFactory;
         _allowList = allowList;
         _downloads = downloads;
         _paths = paths;
+        _updates = updates;
         _logger = logger;
     }
 
@@ -53,7 +57,7 @@ public sealed class ManifestService : IManifestService
     private string StatePath => Path.Combine(_paths.Config, StateFileName);
 
     /// <inheritdoc />
-    /// <exception cref="InvalidManifestException">The manifest is unsigned, invalid or a rollback.</exception>
+    /// <exception cref="InvalidManifestException">The manifest is unsigned, invalid, a rollback or needs a newer launcher.</exception>
     public async Task<ContentManifest> FetchAsync(Uri manifestUrl, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(manifestUrl);
@@ -106,6 +110,13 @@ public sealed class ManifestService : IManifestService
         }
 
         var manifest = ManifestConverter.ToManifest(document);
+
+        // The converter cannot know which launcher is running, so the minimum is compared here.
+        if (manifest.LauncherMinimumVersion > _updates.CurrentVersion)
+        {
+            throw new InvalidManifestException(
+                $"The pack needs launcher {manifest.LauncherMinimumVersion} or newer, and this is {_updates.CurrentVersion}. Run 'ObraBex update', then try again.");
+        }
 
         // A validly signed but older manifest would quietly downgrade every player.
         if (await GetInstalledContentTimestampAsync(cancellationToken).ConfigureAwait(false) is { } installed

@@ -12,6 +12,7 @@ using ObraBex.Core.IO;
 using ObraBex.Core.Models;
 using ObraBex.Core.Services;
 using ObraBex.Infrastructure.Net;
+using ObraBex.Updater;
 
 namespace ObraBex.Tests;
 
@@ -147,7 +148,7 @@ public class ManifestServiceTests
 
     private static readonly Uri ManifestUrl = new("https://pack.example/manifest.json");
 
-    private ManifestService Service()
+    private ManifestService Service(string currentLauncher = "1.0.0")
     {
         var http = new FakeHttp(request =>
         {
@@ -163,7 +164,9 @@ public class ManifestServiceTests
         });
         var downloads = new AssetDownloader(http, _paths,
             Options.Create(new DownloadOptions { RetryDelay = TimeSpan.Zero, DiskSpaceMarginBytes = 0 }), NullLogger<AssetDownloader>.Instance);
-        return new ManifestService(http, new UrlAllowList(["pack.example"]), downloads, _paths, NullLogger<ManifestService>.Instance);
+        var updates = new LauncherUpdateService(http, new UrlAllowList(["pack.example"]), downloads, _paths,
+            Options.Create(new UpdateOptions { CurrentVersionOverride = currentLauncher }), NullLogger<LauncherUpdateService>.Instance);
+        return new ManifestService(http, new UrlAllowList(["pack.example"]), downloads, _paths, updates, NullLogger<ManifestService>.Instance);
     }
 
     private string Game(string path) => Path.Combine(_paths.Game, path);
@@ -174,6 +177,14 @@ public class ManifestServiceTests
         _manifest = new JsonObject { ["payload"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(Manifest("2026-06-01T00:00:00Z"))), ["signature"] = "AAAA" }.ToJsonString();
         var error = await Assert.ThrowsAsync<InvalidManifestException>(() => Service().FetchAsync(ManifestUrl));
         Assert.Contains("signature", error.Message);
+    }
+
+    [Fact]
+    public async Task FetchRefusesAManifestThatNeedsANewerLauncherAndCachesNothing()
+    {
+        var error = await Assert.ThrowsAsync<InvalidManifestException>(() => Service("0.9.0").FetchAsync(ManifestUrl));
+        Assert.Contains("needs launcher 1.0.0 or newer, and this is 0.9.0. Run 'ObraBex update'", error.Message);
+        Assert.False(Directory.Exists(_paths.CachedManifests));
     }
 
     [Fact]
