@@ -180,6 +180,22 @@ public class AssetDownloaderTests
     }
 
     [Fact]
+    public async Task ConnectivityFailuresSpendNoAttemptsUntilTheBatchIsAbandoned()
+    {
+        var calls = 0;
+        var flaky = new FakeHttp(_ => ++calls <= 4 ? throw new HttpRequestException(HttpRequestError.ConnectionError, "refused") : Bytes(Content));
+        var delivered = await Downloader(flaky).DownloadAsync([Request()], "Test");
+        Assert.True(delivered[0].Succeeded, delivered[0].Error);
+        Assert.Equal(5, flaky.Requests.Count);
+
+        File.Delete(delivered[0].Request.DestinationFullPath);
+        var down = new FakeHttp(_ => throw new HttpRequestException(HttpRequestError.ConnectionError, "refused"));
+        var abandoned = await Downloader(down).DownloadAsync([Request()], "Test");
+        Assert.Contains("abandoned", abandoned[0].Error);
+        Assert.Equal(new DownloadOptions().ConnectivityFailureLimit, down.Requests.Count);
+    }
+
+    [Fact]
     public async Task AHashMismatchFailsAndLeavesNothingInPlace()
     {
         var http = new FakeHttp(_ => Bytes(Content));

@@ -244,7 +244,13 @@ public sealed class AssetDownloader : IDownloadManager
                     continue;
                 }
 
-                attempt++;
+                // A connectivity failure is counted by the batch alone, so a flaky link does not
+                // use up the file's attempts; the batch abandons at ConnectivityFailureLimit.
+                if (failure.Kind != DownloadFailureKind.Connectivity)
+                {
+                    attempt++;
+                }
+
                 DownloadLog.AttemptFailed(_logger, request.DisplayName, attempt, failure.Message);
                 if (!request.Resumable)
                 {
