@@ -112,7 +112,7 @@ public sealed class ManifestService : IManifestService
         var manifest = ManifestConverter.ToManifest(document);
 
         // The converter cannot know which launcher is running, so the minimum is compared here.
-        if (manifest.LauncherMinimumVersion > _updates.CurrentVersion)
+        if (_updates.CurrentVersion.CompareTo(manifest.LauncherMinimumVersion) < 0)
         {
             throw new InvalidManifestException(
                 $"The pack needs launcher {manifest.LauncherMinimumVersion} or newer, and this is {_updates.CurrentVersion}. Run 'ObraBex update', then try again.");

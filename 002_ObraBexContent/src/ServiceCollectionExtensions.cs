@@ -30,9 +30,6 @@ public static class ServiceCollectionExtensions
 
         // News is its own service, separate from the file manifest.
         services.AddSingleton<INewsService, NewsService>();
-
-        // Manifest and news requests share one client.
-        services.AddHttpClient(ManifestService.HttpClientName);
         return services;
     }
 }

@@ -172,10 +172,6 @@ public sealed class SemanticVersion : IComparable<SemanticVersion>, IEquatable<S
 
     public static bool operator !=(SemanticVersion? left, SemanticVersion? right) => !(left == right);
 
-    public static bool operator <(SemanticVersion? left, SemanticVersion? right) => Compare(left, right) < 0;
-
-    public static bool operator >(SemanticVersion? left, SemanticVersion? right) => Compare(left, right) > 0;
-
     public static bool operator <=(SemanticVersion? left, SemanticVersion? right) => Compare(left, right) <= 0;
 
     public static bool operator >=(SemanticVersion? left, SemanticVersion? right) => Compare(left, right) >= 0;

@@ -20,8 +20,6 @@ public static class ServiceCollectionExtensions
 
         // The versions API client.
         services.AddSingleton<VersionMetadataClient>();
-        // Mojang and Fabric metadata and Maven checksums share one client.
-        services.AddHttpClient(VersionMetadataClient.HttpClientName);
 
         // Installation steps.
         services.AddSingleton<NativesExtractor>();

@@ -12,10 +12,10 @@ public sealed class StandInServices : IDisposable
     private readonly MinecraftServer _server;
     private readonly Signer _signer;
 
-    private StandInServices(int httpPort, int pingPort, string updateVersion, int playersOnline)
+    private StandInServices(int httpPort, int pingPort, string updateVersion)
     {
         _signer = new Signer(Signer.DefaultKeyPath);
-        _server = new MinecraftServer(playersOnline);
+        _server = new MinecraftServer(playersOnline: 7);
         new SignIn(SignIn.DefaultAccountsPath).Register(_site);
         Mojang.Register(_site);
         Fabric.Register(_site);
@@ -41,8 +41,8 @@ public sealed class StandInServices : IDisposable
     ];
 
     /// <summary>Starts on the given ports; 0 picks free ones.</summary>
-    public static StandInServices Start(int httpPort = 0, int pingPort = 0, string updateVersion = "1.1.0", int playersOnline = 7) =>
-        new(httpPort, pingPort, updateVersion, playersOnline);
+    public static StandInServices Start(int httpPort = 0, int pingPort = 0, string updateVersion = "1.1.0") =>
+        new(httpPort, pingPort, updateVersion);
 
     private static int FreePort()
     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -20,20 +19,14 @@ internal static class Fixtures
 
     public static string PublisherKeyPath => Path.Combine(RepositoryRoot.Value, "stubs", "publisher-key.pem");
 
-    /// <summary>Wraps a JSON document in an envelope signed by the stand-in publisher, or by <paramref name="key"/>.</summary>
-    public static string Sign(string payloadJson, ECDsa? key = null)
+    /// <summary>Wraps a JSON document in an envelope signed by the stand-in publisher.</summary>
+    public static string Sign(string payloadJson)
     {
-        if (key is null)
-        {
-            using var publisher = new StandIns.Signer(PublisherKeyPath);
-            return publisher.Sign(payloadJson);
-        }
-
-        var data = Encoding.UTF8.GetBytes(payloadJson);
-        return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(data), signature = Convert.ToBase64String(key.SignData(data, HashAlgorithmName.SHA256)) });
+        using var publisher = new StandIns.Signer(PublisherKeyPath);
+        return publisher.Sign(payloadJson);
     }
 
-    public static string Sign(object document, ECDsa? key = null) => Sign(JsonSerializer.Serialize(document), key);
+    public static string Sign(object document) => Sign(JsonSerializer.Serialize(document));
 
     /// <summary>A fresh directory under the system's temporary folder.</summary>
     public static string TempDirectory()

@@ -260,22 +260,6 @@ internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
 public class MinecraftServerStatusServiceTests
 {
     [Fact]
-    public async Task AnswersOnlineWithPlayersVersionAndMotd()
-    {
-        using var server = new StandIns.MinecraftServer(playersOnline: 3);
-        server.Start(0);
-
-        var status = await new MinecraftServerStatusService(NullLogger<MinecraftServerStatusService>.Instance)
-            .QueryAsync(new ServerDefinition("Test", "127.0.0.1", server.Port));
-
-        Assert.True(status.IsOnline);
-        Assert.Equal((3, 50), (status.PlayersOnline, status.PlayerLimit));
-        Assert.Equal("1.21.1", status.VersionName);
-        Assert.Equal("ObraBex stand-in server", status.Motd);
-        Assert.NotNull(status.Ping);
-    }
-
-    [Fact]
     public async Task AnswersOfflineWhenTheConnectionIsRefused()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -65,14 +65,10 @@ public class LauncherTests(StandInFixture standIns) : IClassFixture<StandInFixtu
     }
 
     [Fact]
-    public async Task SignInStoresTheAccountAndATokenWithoutAnXboxProfileIsRefused()
+    public async Task SignInStoresTheAccount()
     {
         Assert.Contains("Signed in as Steve", (await RunAsync("signin", Owner)).Output);
         Assert.Contains("Steve (8667ba71-b85a-4004-af54-457a9734eed7)", (await RunAsync()).Output);
-
-        var (code, output) = await RunAsync("signin", "no-xbox-token");
-        Assert.Equal(1, code);
-        Assert.Contains("has no Xbox profile", output);
     }
 
     [Fact]

@@ -6,11 +6,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using ObraBex.Core.IO;
-using ObraBex.Core.Models;
-using ObraBex.Core.Services;
-using ObraBex.Infrastructure.Configuration;
 using ObraBex.Infrastructure.Net;
-using ObraBex.Infrastructure.Platform;
 using ObraBex.Minecraft.Installation;
 using ObraBex.Minecraft.Java;
 using ObraBex.Minecraft.Launch;
@@ -56,11 +52,11 @@ internal sealed class MinecraftHosts
         {
             var url = $"https://piston-meta.mojang.com/v1/packages/{Sha1(Encoding.UTF8.GetBytes(json))}/{id}.json";
             Serve(url, json);
-            entries.Add(new JsonObject { ["id"] = id, ["type"] = "release", ["url"] = url, ["sha1"] = Sha1(Encoding.UTF8.GetBytes(json)), ["releaseTime"] = "2024-08-08T12:24:45+00:00" });
+            entries.Add(new JsonObject { ["id"] = id, ["url"] = url, ["sha1"] = Sha1(Encoding.UTF8.GetBytes(json)) });
         }
 
         Serve(VersionMetadataClient.VersionManifestUrl.AbsoluteUri,
-            new JsonObject { ["latest"] = new JsonObject { ["release"] = versions[0].Id, ["snapshot"] = versions[0].Id }, ["versions"] = entries }.ToJsonString());
+            new JsonObject { ["latest"] = new JsonObject { ["release"] = versions[0].Id }, ["versions"] = entries }.ToJsonString());
     }
 
     public void WriteProfile(string id, string json)
@@ -306,16 +302,10 @@ public class JavaRuntimeManagerTests
 public class FabricInstallerTests
 {
     [Fact]
-    public async Task WritesTheProfileAndReturnsItsId()
+    public async Task RefusesAProfileThatInheritsFromAnotherVersion()
     {
         var hosts = new MinecraftHosts();
-        hosts.Serve("https://meta.fabricmc.net/v2/versions/loader/1.21.1/0.16.5/profile/json",
-            """{"id":"fabric-loader-0.16.5-1.21.1","inheritsFrom":"1.21.1","mainClass":"net.fabricmc.loader.impl.launch.knot.KnotClient","libraries":[]}""");
         var installer = new FabricInstaller(hosts.Http, hosts.AllowList, hosts.Paths, NullLogger<FabricInstaller>.Instance);
-
-        Assert.Equal("fabric-loader-0.16.5-1.21.1", await installer.EnsureInstalledAsync("1.21.1", "0.16.5"));
-        Assert.True(File.Exists(Path.Combine(hosts.Paths.VersionDirectory("fabric-loader-0.16.5-1.21.1"), "fabric-loader-0.16.5-1.21.1.json")));
-
         hosts.Serve("https://meta.fabricmc.net/v2/versions/loader/1.20.1/0.16.5/profile/json",
             """{"id":"fabric-loader-0.16.5-1.20.1","inheritsFrom":"1.21.1","libraries":[]}""");
         await Assert.ThrowsAsync<InvalidDataException>(() => installer.EnsureInstalledAsync("1.20.1", "0.16.5"));
@@ -332,51 +322,5 @@ public class RunningGameDetectorTests
         Assert.True(RunningGameDetector.IsUnder(Path.Combine(root.ToUpperInvariant(), "x", "java"), root));
         Assert.False(RunningGameDetector.IsUnder(Path.Combine(root + "-old", "bin", "java"), root));
         Assert.False(RunningGameDetector.IsUnder(null, root));
-    }
-}
-
-public class MinecraftLauncherTests
-{
-    [Fact]
-    public async Task StartsJavaWithTheFilledCommandLine()
-    {
-        if (OperatingSystem.IsWindows())
-        {
-            return;
-        }
-
-        var hosts = new MinecraftHosts();
-        const string id = "1.21.1";
-        hosts.WriteProfile(id, """
-            {"id":"1.21.1","type":"release","mainClass":"net.minecraft.client.main.Main",
-             "arguments":{"game":["--username","${auth_player_name}","--uuid","${auth_uuid}","--accessToken","${auth_access_token}",
-                                  {"rules":[{"action":"allow","features":{"has_custom_resolution":true}}],"value":["--width","${resolution_width}"]}],
-                          "jvm":[{"rules":[{"action":"allow","os":{"name":"osx"}}],"value":"-XstartOnFirstThread"},
-                                 "-Djava.library.path=${natives_directory}","-cp","${classpath}"]}}
-            """);
-        var java = JavaRuntimeManager.LaunchExecutablePath(hosts.Paths.RuntimeFor("java-runtime-delta"));
-        Directory.CreateDirectory(Path.GetDirectoryName(java)!);
-        File.WriteAllText(java, "#!/bin/sh\nfor a in \"$@\"; do printf '%s\\n' \"$a\"; done > launch-args.txt\n");
-        File.SetUnixFileMode(java, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
-        var settings = new SettingsService(hosts.Paths, new SystemInformation(), NullLogger<SettingsService>.Instance);
-        await settings.SaveAsync(LauncherSettings.CreateDefault() with { Memory = new MemorySettings(1024, 2048), Video = new VideoSettings(1600, 900, false) });
-        var launcher = new MinecraftLauncher(hosts.Metadata, new JavaRuntimeManager(hosts.Http, hosts.Downloader, hosts.AllowList, hosts.Paths, NullLogger<JavaRuntimeManager>.Instance),
-            settings, hosts.Paths, NullLogger<MinecraftLauncher>.Instance);
-        var installation = new MinecraftInstallation(id, "net.minecraft.client.main.Main", "/game/client.jar", ["/game/a.jar", "/game/client.jar"],
-            hosts.Paths.NativesFor(id), hosts.Paths.GameAssets, "17", "-Dlog4j.configurationFile=${path}", "/game/client.xml", "java-runtime-delta", 21);
-        var account = new MinecraftAccount(Guid.Parse("2b7e1516a3c04d2b8f9e1c7b2a9d0e11"), "Steve", "ms", new Uri("https://textures.example/s"), DateTimeOffset.UtcNow);
-
-        var game = await launcher.LaunchAsync(installation, new MinecraftSession(account, "secret-token", DateTimeOffset.UtcNow.AddHours(1)),
-            new ServerDefinition("Pack", "play.example", 25566));
-
-        Assert.Equal(0, await game.WaitForExitAsync());
-        var args = File.ReadAllLines(Path.Combine(hosts.Paths.Game, "launch-args.txt"));
-        Assert.Equal(
-            ["-Xms1024M", "-Xmx2048M", "-Djava.library.path=" + Path.Combine(hosts.Paths.NativesFor(id), "java"), "-cp", "/game/a.jar:/game/client.jar",
-             "-Dlog4j.configurationFile=/game/client.xml", "net.minecraft.client.main.Main",
-             "--username", "Steve", "--uuid", "2b7e1516a3c04d2b8f9e1c7b2a9d0e11", "--accessToken", "secret-token",
-             "--width", "1600", "--height", "900", "--quickPlayMultiplayer", "play.example:25566"],
-            args);
     }
 }

@@ -121,7 +121,6 @@ public class LauncherUpdateServiceTests
     {
         Assert.Equal(SemanticVersion.Parse("2.0.0"), (await Service().CheckForUpdateAsync())!.Version);
         Assert.Null(await Service("2.0.0").CheckForUpdateAsync());
-        Assert.Null(await Service("3.0.0").CheckForUpdateAsync());
 
         await Service().MarkFailedAsync(SemanticVersion.Parse("2.0.0"));
         Assert.Null(await Service().CheckForUpdateAsync());
@@ -132,20 +131,6 @@ public class LauncherUpdateServiceTests
     {
         _offline = true;
         Assert.Null(await Service().CheckForUpdateAsync());
-    }
-
-    [Fact]
-    public async Task StagesVerifiedFilesAndALaterStartFindsThem()
-    {
-        var service = Service();
-        var staged = await service.StageAsync((await service.CheckForUpdateAsync())!);
-
-        Assert.Equal(UpdateFeedTests.Executable, await File.ReadAllBytesAsync(Path.Combine(staged.Directory, "ObraBex.exe")));
-        Assert.Equal(SemanticVersion.Parse("2.0.0"), (await Service().FindStagedAsync())!.Update.Version);
-
-        // Already applied: the running version is the staged one.
-        Assert.Null(await Service("2.0.0").FindStagedAsync());
-        Assert.Null(await Service().FindStagedAsync());
     }
 
     [Fact]

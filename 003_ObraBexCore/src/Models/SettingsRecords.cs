@@ -24,6 +24,4 @@ public sealed record VideoSettings(int Width, int Height, bool Fullscreen);
 public enum LauncherWindowBehaviour
 {
     Minimise,
-    KeepOpen,
-    Close,
 }

@@ -29,16 +29,11 @@ public sealed record DownloadResult(DownloadRequest Request, bool Succeeded, str
 /// <summary>Helpers over a batch of results.</summary>
 public static class DownloadResults
 {
-    /// <summary>A sentence naming each failed file and why, for a person.</summary>
+    /// <summary>A sentence naming each failed file and why, for a person; called after a failure.</summary>
     public static string DescribeFailures(IEnumerable<DownloadResult> results)
     {
         ArgumentNullException.ThrowIfNull(results);
         var failed = results.Where(r => !r.Succeeded).ToList();
-        if (failed.Count == 0)
-        {
-            return "Every file was downloaded.";
-        }
-
         const int shown = 5;
         var text = string.Join("; ", failed.Take(shown).Select(r => $"{r.Request.DisplayName}: {r.Error ?? "failed"}"));
         return failed.Count > shown

@@ -28,8 +28,6 @@ public interface ISettingsService
 {
     LauncherSettings Current { get; }
 
-    event EventHandler<LauncherSettings>? SettingsChanged;
-
     Task<LauncherSettings> LoadAsync(CancellationToken cancellationToken = default);
 
     Task<LauncherSettings> SaveAsync(LauncherSettings settings, CancellationToken cancellationToken = default);

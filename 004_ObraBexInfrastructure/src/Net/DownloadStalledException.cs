@@ -6,15 +6,7 @@ namespace ObraBex.Infrastructure.Net;
 /// </summary>
 public sealed class DownloadStalledException : IOException
 {
-    public DownloadStalledException(string message) : base(message)
-    {
-    }
-
     public DownloadStalledException(string message, Exception innerException) : base(message, innerException)
-    {
-    }
-
-    public DownloadStalledException() : base("The download stalled.")
     {
     }
 }

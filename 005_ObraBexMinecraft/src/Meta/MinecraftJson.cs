@@ -72,20 +72,8 @@ public static class MinecraftJson
             return new ArgumentEntry(values, rules);
         }
 
-        public override void Write(Utf8JsonWriter writer, ArgumentEntry value, JsonSerializerOptions options)
-        {
-            if (value.Rules.Count == 0 && value.Values.Count == 1)
-            {
-                writer.WriteStringValue(value.Values[0]);
-                return;
-            }
-
-            writer.WriteStartObject();
-            writer.WritePropertyName("rules");
-            JsonSerializer.Serialize(writer, value.Rules, options);
-            writer.WritePropertyName("value");
-            JsonSerializer.Serialize(writer, value.Values, options);
-            writer.WriteEndObject();
-        }
+        /// <summary>Nothing writes an argument entry back; the metadata is only read.</summary>
+        public override void Write(Utf8JsonWriter writer, ArgumentEntry value, JsonSerializerOptions options) =>
+            throw new NotSupportedException();
     }
 }

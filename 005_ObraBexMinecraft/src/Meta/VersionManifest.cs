@@ -12,15 +12,12 @@ public sealed record VersionManifest(
         Versions.FirstOrDefault(v => string.Equals(v.Id, id, StringComparison.Ordinal));
 }
 
-/// <summary>The newest release and snapshot ids.</summary>
+/// <summary>The newest release id.</summary>
 public sealed record LatestVersions(
-    [property: JsonPropertyName("release")] string Release,
-    [property: JsonPropertyName("snapshot")] string Snapshot);
+    [property: JsonPropertyName("release")] string Release);
 
 /// <summary>One version in the manifest; <see cref="Sha1"/> is the digest of its metadata document.</summary>
 public sealed record VersionManifestEntry(
     [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("type")] string? Type,
     [property: JsonPropertyName("url")] Uri Url,
-    [property: JsonPropertyName("sha1")] string? Sha1,
-    [property: JsonPropertyName("releaseTime")] DateTimeOffset ReleaseTime);
+    [property: JsonPropertyName("sha1")] string? Sha1);
