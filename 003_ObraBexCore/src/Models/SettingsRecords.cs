@@ -19,9 +19,3 @@ public sealed record MemorySettings(int MinimumMegabytes, int MaximumMegabytes);
 
 /// <summary>The game window.</summary>
 public sealed record VideoSettings(int Width, int Height, bool Fullscreen);
-
-/// <summary>What the launcher window does when the game starts.</summary>
-public enum LauncherWindowBehaviour
-{
-    Minimise,
-}

@@ -1,5 +1,4 @@
 using ObraBex.Core.IO;
-using ObraBex.Core.Models;
 
 namespace ObraBex.Core.Services;
 
@@ -40,15 +39,4 @@ public static class DownloadResults
             ? $"{failed.Count} files failed, among them {text}."
             : $"{(failed.Count == 1 ? "1 file" : failed.Count + " files")} failed: {text}.";
     }
-}
-
-/// <summary>Fetches files into place, verified.</summary>
-public interface IDownloadManager
-{
-    /// <summary>One result per request, in request order.</summary>
-    Task<IReadOnlyList<DownloadResult>> DownloadAsync(
-        IReadOnlyList<DownloadRequest> requests,
-        string operation,
-        IProgress<DownloadProgress>? progress = null,
-        CancellationToken cancellationToken = default);
 }

@@ -1,21 +1,5 @@
 namespace ObraBex.Core.Services;
 
-/// <summary>Why a sign-in failed, so callers can branch without parsing the message.</summary>
-public enum AuthenticationFailure
-{
-    ActionFailed,
-    UnknownError,
-    ProviderUnavailable,
-    NoXboxAccount,
-    AccountUnavailable,
-    ChildAccountManagement,
-    ClientRejected,
-    AccountDenied,
-    ServiceError,
-    NotOwned,
-    ProfileUnavailable,
-}
-
 /// <summary>What one synchronisation pass does with a managed file.</summary>
 public enum ManagedFileAction
 {
