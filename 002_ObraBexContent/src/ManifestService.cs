@@ -310,7 +310,8 @@ public sealed class ManifestService : IManifestService
         }
     }
 
-    private static async Task WriteAtomicallyAsync(string path, string text, CancellationToken cancellationToken)
+    /// <summary>Writes beside the file, then moves it into place, so a reader never sees half of it.</summary>
+    internal static async Task WriteAtomicallyAsync(string path, string text, CancellationToken cancellationToken)
     {
         var temporary = path + ".tmp";
         await File.WriteAllTextAsync(temporary, text, cancellationToken).ConfigureAwait(false);

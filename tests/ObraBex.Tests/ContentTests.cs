@@ -162,8 +162,7 @@ public class ManifestServiceTests
                 : _files.TryGetValue(path, out var bytes) ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(bytes) }
                 : FakeHttp.Status(HttpStatusCode.NotFound);
         });
-        var downloads = new AssetDownloader(http, _paths,
-            Options.Create(new DownloadOptions { RetryDelay = TimeSpan.Zero, DiskSpaceMarginBytes = 0 }), NullLogger<AssetDownloader>.Instance);
+        var downloads = Fixtures.Downloader(http, _paths);
         var updates = new LauncherUpdateService(http, new UrlAllowList(["pack.example"]), downloads, _paths,
             Options.Create(new UpdateOptions { CurrentVersionOverride = currentLauncher }), NullLogger<LauncherUpdateService>.Instance);
         return new ManifestService(http, new UrlAllowList(["pack.example"]), downloads, _paths, updates, NullLogger<ManifestService>.Instance);

@@ -1,9 +1,13 @@
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using ObraBex.Core.IO;
+using ObraBex.Infrastructure.Net;
 
 namespace ObraBex.Tests;
 
-/// <summary>Signing with the stand-in publisher key, and temporary directories.</summary>
+/// <summary>Signing with the stand-in publisher key, a test downloader, and temporary directories.</summary>
 internal static class Fixtures
 {
     private static readonly Lazy<string> RepositoryRoot = new(() =>
@@ -27,6 +31,10 @@ internal static class Fixtures
     }
 
     public static string Sign(object document) => Sign(JsonSerializer.Serialize(document));
+
+    /// <summary>A downloader through <paramref name="http"/> that retries at once and asks for no spare disk space.</summary>
+    public static AssetDownloader Downloader(FakeHttp http, LauncherPaths paths) => new(http, paths,
+        Options.Create(new DownloadOptions { RetryDelay = TimeSpan.Zero, DiskSpaceMarginBytes = 0 }), NullLogger<AssetDownloader>.Instance);
 
     /// <summary>A fresh directory under the system's temporary folder.</summary>
     public static string TempDirectory()

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Extensions.Options;
 using ObraBex.Core.IO;
 using ObraBex.Infrastructure.Net;
 using ObraBex.Minecraft.Installation;
@@ -37,8 +36,7 @@ internal sealed class MinecraftHosts
 
     public VersionMetadataClient Metadata => new(Http, AllowList, Paths, NullLogger<VersionMetadataClient>.Instance);
 
-    public AssetDownloader Downloader => new(Http, Paths,
-        Options.Create(new DownloadOptions { RetryDelay = TimeSpan.Zero, DiskSpaceMarginBytes = 0 }), NullLogger<AssetDownloader>.Instance);
+    public AssetDownloader Downloader => Fixtures.Downloader(Http, Paths);
 
     public static string Sha1(byte[] data) => Convert.ToHexStringLower(SHA1.HashData(data));
 

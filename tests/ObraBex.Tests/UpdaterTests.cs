@@ -109,8 +109,7 @@ public class LauncherUpdateServiceTests
                 ? FakeHttp.Json(_feed)
                 : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(_served) };
         });
-        var downloads = new AssetDownloader(http, _paths,
-            Options.Create(new DownloadOptions { RetryDelay = TimeSpan.Zero, DiskSpaceMarginBytes = 0 }), NullLogger<AssetDownloader>.Instance);
+        var downloads = Fixtures.Downloader(http, _paths);
         return new LauncherUpdateService(http, new UrlAllowList(["updates.example"]), downloads, _paths,
             Options.Create(new UpdateOptions { FeedUrl = "https://updates.example/feed.json", CurrentVersionOverride = current }),
             NullLogger<LauncherUpdateService>.Instance);

@@ -80,9 +80,7 @@ public sealed class NewsService : INewsService
         try
         {
             Directory.CreateDirectory(_paths.CachedManifests);
-            var temporary = CachePath + ".tmp";
-            await File.WriteAllTextAsync(temporary, signed, cancellationToken).ConfigureAwait(false);
-            File.Move(temporary, CachePath, overwrite: true);
+            await ManifestService.WriteAtomicallyAsync(CachePath, signed, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
