@@ -278,6 +278,24 @@ public class JavaRuntimeManagerTests
     }
 
     [Fact]
+    public async Task AnInstallThatStoppedAfterTheExecutableIsFinishedByTheNextLaunch()
+    {
+        ServeRuntime(new JsonObject
+        {
+            ["bin/java"] = File("https://piston-data.mojang.com/java", "java"u8.ToArray(), executable: true),
+            ["lib/modules"] = File("https://piston-data.mojang.com/modules", "modules"u8.ToArray()),
+        });
+        var modules = _hosts.Served["https://piston-data.mojang.com/modules"];
+        _hosts.Served.Remove("https://piston-data.mojang.com/modules");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Manager.EnsureRuntimeAsync("java-runtime-delta", 21));
+
+        _hosts.Served["https://piston-data.mojang.com/modules"] = modules;
+        await Manager.EnsureRuntimeAsync("java-runtime-delta", 21);
+
+        Assert.True(System.IO.File.Exists(Path.Combine(_hosts.Paths.RuntimeFor("java-runtime-delta"), "lib", "modules")));
+    }
+
+    [Fact]
     public async Task RefusesAListingWhoseDigestDoesNotMatch()
     {
         ServeRuntime(new JsonObject(), listingSha1: new string('0', 40));
@@ -294,6 +312,23 @@ public class JavaRuntimeManagerTests
         var info = JavaRuntimeManager.Parse("/opt/java/bin/java", output, "/launcher/runtime")!;
         Assert.Equal((major, is64Bit, false), (info.MajorVersion, info.Is64Bit, info.IsManaged));
         Assert.Null(JavaRuntimeManager.Parse("/x", "not java", "/r"));
+    }
+}
+
+public class MinecraftInstallerTests
+{
+    [Fact]
+    public async Task RefusesAnAssetIndexIdThatLeavesTheIndexesDirectory()
+    {
+        var hosts = new MinecraftHosts();
+        hosts.Serve("https://piston-meta.mojang.com/index.json", "{}");
+        hosts.ServeManifest(("1.21.1", $$$"""{"id":"1.21.1","downloads":{"client":{"url":"https://piston-data.mojang.com/client.jar","size":1}},"assetIndex":{"id":"../../escape","url":"https://piston-meta.mojang.com/index.json","sha1":"{{{MinecraftHosts.Sha1("{}"u8.ToArray())}}}","size":2}}"""));
+        var installer = new MinecraftInstaller(hosts.Metadata, hosts.Downloader, new NativesExtractor(NullLogger<NativesExtractor>.Instance), hosts.Paths, NullLogger<MinecraftInstaller>.Instance);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => installer.EnsureInstalledAsync("1.21.1"));
+
+        Assert.Contains("asset index", error.Message);
+        Assert.False(File.Exists(Path.Combine(hosts.Paths.GameAssets, "indexes", "../../escape.json")));
     }
 }
 

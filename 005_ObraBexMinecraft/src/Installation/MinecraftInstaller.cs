@@ -98,9 +98,16 @@ public sealed class MinecraftInstaller : IMinecraftInstaller
         }
 
         // Falls back from the index id to the assets name, then to "legacy"; the same id is
-        // returned, so the launch arguments agree with the file written here.
+        // returned, so the launch arguments agree with the file written here. Like the logging id
+        // it becomes a file name, and one that is not a safe relative path stops the install.
         string assetIndexId = metadata.AssetIndex?.Id ?? metadata.Assets ?? "legacy";
-        string assetIndexPath = Path.Combine(_paths.GameAssets, "indexes", assetIndexId + ".json");
+        if (!SafeRelativePath.TryCreate(assetIndexId + ".json", out SafeRelativePath? indexName, out string? problem))
+        {
+            throw new InvalidOperationException(
+                $"Version '{versionId}' names asset index '{assetIndexId}', which cannot be a file name: {problem}.");
+        }
+
+        string assetIndexPath = indexName.Resolve(Path.Combine(_paths.GameAssets, "indexes"));
 
         if (metadata.AssetIndex is { } assetIndexEntry)
         {

@@ -9,6 +9,7 @@ using ObraBex.Core.IO;
 using ObraBex.Core.Models;
 using ObraBex.Core.Security;
 using ObraBex.Core.Services;
+using ObraBex.Minecraft.Launch;
 using ObraBex.Minecraft.Meta;
 
 namespace ObraBex.Minecraft.Java;
@@ -68,13 +69,16 @@ public sealed partial class JavaRuntimeManager : IJavaRuntimeManager
 
         var runtimeRoot = _paths.RuntimeFor(component);
         var launchExecutable = LaunchExecutablePath(runtimeRoot);
+        // Written only after every file of the runtime is in place, so an install that stopped
+        // part-way, after the executable but before the rest, is installed again.
+        var installedMarker = Path.Combine(runtimeRoot, ".installed");
 
         // A runtime that already launches is left alone, so an ordinary launch
         // does not spend time re-proving it. verifyFiles is what a person asks
         // for when they suspect the files have been tampered with or broken.
         //
-        // "Already launches" means the executable exists.
-        if (!verifyFiles && File.Exists(launchExecutable))
+        // "Already launches" means the executable exists and the install that wrote it finished.
+        if (!verifyFiles && File.Exists(launchExecutable) && File.Exists(installedMarker))
         {
             JavaLog.AlreadyInstalled(_logger, component, launchExecutable);
             return launchExecutable;
@@ -101,6 +105,8 @@ public sealed partial class JavaRuntimeManager : IJavaRuntimeManager
                 $"'{launchExecutable}'. Nothing will be launched with it.");
         }
 
+        await File.WriteAllTextAsync(installedMarker, release.Version?.Name ?? "unknown", cancellationToken)
+            .ConfigureAwait(false);
         JavaLog.Installed(_logger, component, release.Version?.Name ?? "unknown", runtimeRoot);
         return launchExecutable;
     }
@@ -202,9 +208,9 @@ public sealed partial class JavaRuntimeManager : IJavaRuntimeManager
         var is64Bit = versionOutput.Contains("64-Bit", StringComparison.OrdinalIgnoreCase) ||
                       versionOutput.Contains("64-bit", StringComparison.OrdinalIgnoreCase);
 
-        // A plain prefix test. An executable under a sibling directory whose name starts with the
-        // same text as the runtime root also counts as managed.
-        var managed = executablePath.StartsWith(managedRuntimeRoot, StringComparison.OrdinalIgnoreCase);
+        // Only an executable inside the runtime root counts as managed, not one under a sibling
+        // directory whose name starts with the same text.
+        var managed = RunningGameDetector.IsUnder(executablePath, managedRuntimeRoot);
 
         return new JavaRuntimeInfo(executablePath, major, version, is64Bit, managed);
     }

@@ -69,7 +69,8 @@ public sealed class PlayPipeline : IPlayPipeline, IDisposable
         }
         catch (Exception exception) when (exception is HttpRequestException
                                           or TaskCanceledException
-                                          or IOException)
+                                          or IOException
+                                          && !cancellationToken.IsCancellationRequested)
         {
             PlayLog.StateUnknown(_logger, exception.Message);
             return InstalledGameState.None;
