@@ -118,9 +118,11 @@ public sealed class XboxLiveClient
         }
 
         // An empty body or one that failed to parse ends up here, so the exception carries only
-        // the HTTP status and is not logged as an XSTS refusal.
+        // the HTTP status and is not logged as an XSTS refusal. A server error is the service
+        // being unavailable, as on the first call, not a refused sign-in.
         if (error is null)
-            return new XboxAuthenticationException(AuthenticationFailure.ActionFailed,
+            return new XboxAuthenticationException(
+                (int)response.StatusCode >= 500 ? AuthenticationFailure.ProviderUnavailable : AuthenticationFailure.ActionFailed,
                 $"Xbox Live refused the sign-in (HTTP {(int)response.StatusCode}).");
 
         // Logs only the numeric code, never the tokens or response body.
