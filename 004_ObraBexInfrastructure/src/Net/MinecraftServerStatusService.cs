@@ -121,7 +121,8 @@ public sealed class MinecraftServerStatusService : IServerStatusService
             return clock.Elapsed;
         }
         catch (Exception ex) when (
-            ex is IOException or InvalidDataException or System.Net.Sockets.SocketException)
+            ex is IOException or InvalidDataException or System.Net.Sockets.SocketException
+                or OperationCanceledException)
         {
             return null;
         }
